@@ -22,6 +22,7 @@ namespace DeploymentSupport.Tests
 		private const string XpStartup = "Start Menu\\Programs\\Startup";
 		private const string AddInPath = "C:\\Program Files\\AddIn";
 		private const string VsKey = "SOFTWARE\\Microsoft\\VisualStudio\\10.0";
+		private const string VsInstallDir = "C:\\VS10\\Common7\\IDE\\";
 		private readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
 		static GoTests()
@@ -104,13 +105,13 @@ namespace DeploymentSupport.Tests
 		public void InstallVistaWritesBatchForEachOtherUser()
 		{
 			Profiles("Users", VistaStartup, new[] { "bob", "alice" }, "bob", "alice");
-			AddIn(VsKey, "C:\\VS10\\Common7\\IDE\\");
+			AddIn(VsKey, VsInstallDir);
 			File.WriteAllText(Disk("Users\\alice\\" + VistaStartup + "\\" + UninstallBatch), "");
 
 			Go(new ProcessWinVista(), "Users\\me\\AppData\\Roaming", "Users\\me\\" + VistaStartup, true);
 
-			AssertInstallBatch("Users\\bob\\" + VistaStartup, "C:\\VS10\\Common7\\IDE\\");
-			AssertInstallBatch("Users\\alice\\" + VistaStartup, "C:\\VS10\\Common7\\IDE\\");
+			AssertInstallBatch("Users\\bob\\" + VistaStartup, VsInstallDir);
+			AssertInstallBatch("Users\\alice\\" + VistaStartup, VsInstallDir);
 			Assert.False(File.Exists(Disk("Users\\alice\\" + VistaStartup + "\\" + UninstallBatch)));
 			AssertEmpty("Users\\me\\" + VistaStartup);
 			AssertEmpty("Windows\\system32\\config\\systemprofile\\" + VistaStartup);
@@ -120,7 +121,7 @@ namespace DeploymentSupport.Tests
 		public void UninstallVistaDeletesPendingInstallBatch()
 		{
 			Profiles("Users", VistaStartup, new[] { "bob", "alice" }, "bob", "alice");
-			AddIn(VsKey, "C:\\VS10\\Common7\\IDE\\");
+			AddIn(VsKey, VsInstallDir);
 			File.WriteAllText(Disk("Users\\bob\\" + VistaStartup + "\\" + InstallBatch), "");
 
 			Go(new ProcessWinVista(), "Users\\me\\AppData\\Roaming", "Users\\me\\" + VistaStartup, false);
@@ -145,7 +146,7 @@ namespace DeploymentSupport.Tests
 		public void NothingIsWrittenWhenAppDataIsOutsideOwnProfile()
 		{
 			Profiles("Users", VistaStartup, new[] { "bob" }, "bob");
-			AddIn(VsKey, "C:\\VS10\\Common7\\IDE\\");
+			AddIn(VsKey, VsInstallDir);
 
 			Go(new ProcessWinVista(), "Redirected\\me\\AppData\\Roaming", "Users\\me\\" + VistaStartup, true);
 
@@ -156,7 +157,7 @@ namespace DeploymentSupport.Tests
 		public void InstallWritesNothingWithoutInstallPath()
 		{
 			Profiles("Users", VistaStartup, new[] { "bob" }, "bob");
-			Registry.LocalMachine.CreateSubKey(VsKey).SetValue("InstallDir", "C:\\VS10\\Common7\\IDE\\");
+			Registry.LocalMachine.CreateSubKey(VsKey).SetValue("InstallDir", VsInstallDir);
 
 			Go(new ProcessWinVista(), "Users\\me\\AppData\\Roaming", "Users\\me\\" + VistaStartup, true);
 
@@ -167,11 +168,11 @@ namespace DeploymentSupport.Tests
 		public void InstallSkipsUserWithoutStartupFolder()
 		{
 			Profiles("Users", VistaStartup, new[] { "alice", "bob" }, "bob");
-			AddIn(VsKey, "C:\\VS10\\Common7\\IDE\\");
+			AddIn(VsKey, VsInstallDir);
 
 			Go(new ProcessWinVista(), "Users\\me\\AppData\\Roaming", "Users\\me\\" + VistaStartup, true);
 
-			AssertInstallBatch("Users\\bob\\" + VistaStartup, "C:\\VS10\\Common7\\IDE\\");
+			AssertInstallBatch("Users\\bob\\" + VistaStartup, VsInstallDir);
 		}
 	}
 }

@@ -237,8 +237,15 @@ namespace DeploymentSupport
 			string sStartupFolderForThisProfile = GetStartupFolderFromProfile(ProfilePath);
 			if (File.Exists(sStartupFolderForThisProfile + "\\Finalize_CodeSMART_Install_DO_NOT_DELETE.BAT"))
 			{
-				// Not wrapped in a try, so a delete failure propagates to the caller.
-				File.Delete(sStartupFolderForThisProfile + "\\Finalize_CodeSMART_Install_DO_NOT_DELETE.BAT");
+				try
+				{
+					File.Delete(sStartupFolderForThisProfile + "\\Finalize_CodeSMART_Install_DO_NOT_DELETE.BAT");
+				}
+				catch (Exception ex2)
+				{
+					ProjectData.SetProjectError(ex2);
+					ProjectData.ClearProjectError();
+				}
 			}
 			else
 			{

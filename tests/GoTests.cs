@@ -91,6 +91,14 @@ namespace DeploymentSupport.Tests
 			Assert.Contains("@del \"" + root + "\\" + startup + "\\" + InstallBatch + "\"", lines);
 		}
 
+		private static void Chattr(string flag, string file)
+		{
+			using (System.Diagnostics.Process chattr = System.Diagnostics.Process.Start("chattr", flag + " \"" + file + "\""))
+			{
+				chattr.WaitForExit();
+			}
+		}
+
 		private static string Regex(string text)
 		{
 			return System.Text.RegularExpressions.Regex.Escape(text);
@@ -120,11 +128,22 @@ namespace DeploymentSupport.Tests
 		[Fact]
 		public void UninstallVistaDeletesPendingInstallBatch()
 		{
-			Profiles("Users", VistaStartup, new[] { "bob", "alice" }, "bob", "alice");
+			Profiles("Users", VistaStartup, new[] { "bob", "alice", "carol" }, "bob", "alice", "carol");
 			AddIn(VsKey, VsInstallDir);
 			File.WriteAllText(Disk("Users\\bob\\" + VistaStartup + "\\" + InstallBatch), "");
-
-			Go(new ProcessWinVista(), "Users\\me\\AppData\\Roaming", "Users\\me\\" + VistaStartup, false);
+			// carol's pending batch can't be deleted (immutable, as root ignores read-only); the
+			// others are still handled.
+			string locked = Disk("Users\\carol\\" + VistaStartup + "\\" + InstallBatch);
+			File.WriteAllText(locked, "");
+			Chattr("+i", locked);
+			try
+			{
+				Go(new ProcessWinVista(), "Users\\me\\AppData\\Roaming", "Users\\me\\" + VistaStartup, false);
+			}
+			finally
+			{
+				Chattr("-i", locked);
+			}
 
 			AssertEmpty("Users\\bob\\" + VistaStartup);
 			AssertEmpty("Users\\alice\\" + VistaStartup);

@@ -40,6 +40,10 @@ namespace DeploymentSupport
 				ProjectData.SetProjectError(ex);
 				ProjectData.ClearProjectError();
 			}
+			if (regKey != null)
+			{
+				regKey.Close();
+			}
 			// Falls back to the 32-bit registry view when the native view has no entry.
 			regKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\VisualStudio\\10.0");
 			if (regKey == null)
@@ -56,6 +60,10 @@ namespace DeploymentSupport
 			{
 				ProjectData.SetProjectError(ex2);
 				ProjectData.ClearProjectError();
+			}
+			if (regKey != null)
+			{
+				regKey.Close();
 			}
 			m_sInteractiveUserStartupFolder = Environment.GetFolderPath(Environment.SpecialFolder.Startup);
 		}
@@ -95,6 +103,7 @@ namespace DeploymentSupport
 			}
 			if (sUserSids.Length == 0)
 			{
+				regKey.Close();
 				return false;
 			}
 			iCount = -1;
@@ -114,6 +123,10 @@ namespace DeploymentSupport
 					{
 						ProjectData.SetProjectError(ex3);
 						ProjectData.ClearProjectError();
+					}
+					if (regKeyCurrentSid != null)
+					{
+						regKeyCurrentSid.Close();
 					}
 					if (sProfileImagePath_Item.Length > 0)
 					{
@@ -143,6 +156,7 @@ namespace DeploymentSupport
 					}
 				}
 			}
+			regKey.Close();
 			return true;
 		}
 

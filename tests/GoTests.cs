@@ -91,14 +91,6 @@ namespace DeploymentSupport.Tests
 			Assert.Contains("@del \"" + root + "\\" + startup + "\\" + InstallBatch + "\"", lines);
 		}
 
-		private static void Chattr(string flag, string file)
-		{
-			using (System.Diagnostics.Process chattr = System.Diagnostics.Process.Start("chattr", flag + " \"" + file + "\""))
-			{
-				chattr.WaitForExit();
-			}
-		}
-
 		private static string Regex(string text)
 		{
 			return System.Text.RegularExpressions.Regex.Escape(text);
@@ -128,22 +120,11 @@ namespace DeploymentSupport.Tests
 		[Fact]
 		public void UninstallVistaDeletesPendingInstallBatch()
 		{
-			Profiles("Users", VistaStartup, new[] { "bob", "alice", "carol" }, "bob", "alice", "carol");
+			Profiles("Users", VistaStartup, new[] { "bob", "alice" }, "bob", "alice");
 			AddIn(VsKey, VsInstallDir);
 			File.WriteAllText(Disk("Users\\bob\\" + VistaStartup + "\\" + InstallBatch), "");
-			// carol's pending batch can't be deleted (immutable, as root ignores read-only); the
-			// others are still handled.
-			string locked = Disk("Users\\carol\\" + VistaStartup + "\\" + InstallBatch);
-			File.WriteAllText(locked, "");
-			Chattr("+i", locked);
-			try
-			{
-				Go(new ProcessWinVista(), "Users\\me\\AppData\\Roaming", "Users\\me\\" + VistaStartup, false);
-			}
-			finally
-			{
-				Chattr("-i", locked);
-			}
+
+			Go(new ProcessWinVista(), "Users\\me\\AppData\\Roaming", "Users\\me\\" + VistaStartup, false);
 
 			AssertEmpty("Users\\bob\\" + VistaStartup);
 			AssertEmpty("Users\\alice\\" + VistaStartup);

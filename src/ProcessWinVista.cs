@@ -18,7 +18,7 @@ namespace DeploymentSupport
 		/// </summary>
 		internal override string GetStartupFolderFromProfile(string ProfilePath)
 		{
-			return GetApplicationDataFolderFromProfile(ProfilePath) + "\\Microsoft\\Windows\\" + sStartupFolderSuffix;
+			return GetApplicationDataFolderFromProfile(ProfilePath) + S_MICROSOFT_WINDOWS + sStartupFolderSuffix;
 		}
 
 		internal override string GetApplicationDataFolderFromProfile(string ProfilePath)
@@ -31,8 +31,8 @@ namespace DeploymentSupport
 			// Takes the part after \Microsoft\Windows\ from the current user's startup path so it
 			// can be reused for other profiles. If the marker isn't found, iPos is -1 and the
 			// substring starts at index 18.
-			int iPos = m_sInteractiveUserStartupFolder.IndexOf("\\Microsoft\\Windows\\");
-			sStartupFolderSuffix = m_sInteractiveUserStartupFolder.Substring(checked(iPos + "\\Microsoft\\Windows\\".Length));
+			int iPos = m_sInteractiveUserStartupFolder.IndexOf(S_MICROSOFT_WINDOWS);
+			sStartupFolderSuffix = m_sInteractiveUserStartupFolder.Substring(checked(iPos + S_MICROSOFT_WINDOWS.Length));
 			if (!ReadProfiles())
 			{
 				return;

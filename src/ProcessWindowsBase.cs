@@ -76,7 +76,6 @@ namespace DeploymentSupport
 		{
 			int iLoopStartup;
 			int iCount;
-			bool flag;
 			RegistryKey regKey;
 			try
 			{
@@ -85,9 +84,8 @@ namespace DeploymentSupport
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				flag = false;
 				ProjectData.ClearProjectError();
-				return flag;
+				return false;
 			}
 			string[] sUserSids;
 			try
@@ -97,9 +95,8 @@ namespace DeploymentSupport
 			catch (Exception ex2)
 			{
 				ProjectData.SetProjectError(ex2);
-				flag = false;
 				ProjectData.ClearProjectError();
-				return flag;
+				return false;
 			}
 			if (sUserSids.Length == 0)
 			{
@@ -195,7 +192,6 @@ namespace DeploymentSupport
 			catch (Exception exception1)
 			{
 				ProjectData.SetProjectError(exception1);
-				Exception except = exception1;
 				ProjectData.ClearProjectError();
 				return;
 			}
@@ -302,7 +298,6 @@ namespace DeploymentSupport
 					catch (Exception exception1)
 					{
 						ProjectData.SetProjectError(exception1);
-						Exception except = exception1;
 						ProjectData.ClearProjectError();
 						return;
 					}

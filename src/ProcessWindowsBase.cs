@@ -74,7 +74,7 @@ namespace DeploymentSupport
 		/// </summary>
 		internal bool ReadProfiles()
 		{
-			int iLoopStartup;
+			int iLoopSids;
 			int iCount;
 			RegistryKey regKey;
 			try
@@ -104,14 +104,14 @@ namespace DeploymentSupport
 				return false;
 			}
 			iCount = -1;
-			for (iLoopStartup = sUserSids.GetLowerBound(0); iLoopStartup <= sUserSids.GetUpperBound(0); iLoopStartup = checked(iLoopStartup + 1))
+			for (iLoopSids = sUserSids.GetLowerBound(0); iLoopSids <= sUserSids.GetUpperBound(0); iLoopSids = checked(iLoopSids + 1))
 			{
 				// Skips short subkey names, which drops the short well-known service SIDs and
 				// keeps real user accounts.
-				if (sUserSids[iLoopStartup].Length > 8)
+				if (sUserSids[iLoopSids].Length > 8)
 				{
 					string sProfileImagePath_Item = "";
-					RegistryKey regKeyCurrentSid = regKey.OpenSubKey(sUserSids[iLoopStartup]);
+					RegistryKey regKeyCurrentSid = regKey.OpenSubKey(sUserSids[iLoopSids]);
 					try
 					{
 						sProfileImagePath_Item = Conversions.ToString(regKeyCurrentSid.GetValue("ProfileImagePath", ""));
@@ -239,8 +239,8 @@ namespace DeploymentSupport
 		/// </summary>
 		internal void WriteUninstallBatchToProfile(string ProfilePath)
 		{
-			bool flag;
-			string sCommonAppDataFolder;
+			bool bMarkerFound;
+			string sAccountUninstallerFolder;
 			string sApplicationDataFolder;
 			string[] sFiles;
 			string[] sAddInFileNames;
@@ -259,7 +259,7 @@ namespace DeploymentSupport
 			}
 			else
 			{
-				sCommonAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles) + "\\SyvoRix Shared\\Account Uninstaller - CodeSMART 10";
+				sAccountUninstallerFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles) + "\\SyvoRix Shared\\Account Uninstaller - CodeSMART 10";
 				sApplicationDataFolder = GetApplicationDataFolderFromProfile(ProfilePath) + "\\SyvoRix\\CodeSMART 10";
 				sFiles = null;
 				string sFile;
@@ -274,7 +274,7 @@ namespace DeploymentSupport
 					ProjectData.SetProjectError(ex);
 					ProjectData.ClearProjectError();
 				}
-				flag = false;
+				bMarkerFound = false;
 				if (sFiles != null && sFiles.Length > 0)
 				{
 					for (int iLoopApplicationData = sFiles.GetLowerBound(0); iLoopApplicationData <= sFiles.GetUpperBound(0); iLoopApplicationData = checked(iLoopApplicationData + 1))
@@ -284,11 +284,11 @@ namespace DeploymentSupport
 						// case-insensitively.
 						if (Operators.CompareString(sFile, sApplicationDataFolder.ToLower() + "\\please_do_not_delete_10.0.txt", false) == 0)
 						{
-							flag = true;
+							bMarkerFound = true;
 						}
 					}
 				}
-				if (flag)
+				if (bMarkerFound)
 				{
 					StreamWriter writer;
 					try
@@ -323,9 +323,9 @@ namespace DeploymentSupport
 					writer.WriteLine("@echo.");
 					writer.WriteLine("@echo * Thank you. We will proceed and let you know when it's done.");
 					writer.WriteLine("@echo.");
-					if (flag)
+					if (bMarkerFound)
 					{
-						writer.WriteLine("@\"" + sCommonAppDataFolder + "\\CommandAssist10_DO_NOT_DELETE.exe\" /devenv100 /remove");
+						writer.WriteLine("@\"" + sAccountUninstallerFolder + "\\CommandAssist10_DO_NOT_DELETE.exe\" /devenv100 /remove");
 						sAddInFileNames = new string[]
 						{
 							"SyvoRix.VS10X.CS10Support.vsix",
